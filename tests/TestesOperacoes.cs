@@ -177,6 +177,12 @@ namespace tests
                 Assert.Null(repetido.Element(abrasf + "Protocolo"));
                 Assert.Equal(new[] { "E10", "E10" }, repetido.Descendants(abrasf + "Codigo").Select(c => (string)c));
 
+                string sincrono = "";
+                plugin.BeltaroEnviarLoteRpsSincrono(Servico.Le<nfsetipos.BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml"), servico.Url, Servico.Certificado(), 1, 0, ref sincrono);
+                nfsetipos.ConsultarLoteRpsResposta r = Servico.DeTexto<nfsetipos.ConsultarLoteRpsResposta>(sincrono);
+                Assert.Equal(3, r.Situacao);
+                Assert.Equal("E10", ((nfsetipos.ListaMensagemRetorno)r.Item).MensagemRetorno[1].Codigo);
+
                 XElement desconhecido = ConsultaLote(servico, Servico.PRESTADOR_A, "99");
                 Assert.Equal("3", (string)desconhecido.Element(abrasf + "Situacao"));
                 Assert.Equal("E86", (string)desconhecido.Descendants(abrasf + "Codigo").Single());
