@@ -27,7 +27,6 @@ namespace servico_nfse
             public string CpfCnpj;
             public string ChaveRps;
             public long Numero;
-            public bool Cancelada;
         }
 
         private class Lote
@@ -213,11 +212,10 @@ namespace servico_nfse
             string cpfCnpj = CpfCnpj(identificacao);
             long numero = (long)identificacao.Element(abrasf + "Numero");
             Nota nota = notas.FirstOrDefault(n => n.CpfCnpj == cpfCnpj && n.Numero == numero);
-            string erro = nota == null ? "NFS-e " + numero + " não encontrada" : nota.Cancelada ? "NFS-e " + numero + " já cancelada" : null;
+            string erro = nota == null ? "NFS-e " + numero + " não encontrada" : nota.CompNfse.Element(abrasf + "NfseCancelamento") != null ? "NFS-e " + numero + " já cancelada" : null;
             if (erro != null)
                 return new XElement(abrasf + "CancelarNfseResposta", new XElement(abrasf + "ListaMensagemRetorno", Mensagem(nota == null ? "E78" : "E79", erro, "Confira o número da NFS-e")));
 
-            nota.Cancelada = true;
             XElement cancelamento = new XElement(abrasf + "NfseCancelamento", new XAttribute("versao", "2.02"),
                 new XElement(abrasf + "Confirmacao", new XElement(abrasf + "Pedido", new XElement(pedido)), new XElement(abrasf + "DataHora", DateTime.Now)));
             nota.CompNfse.Add(cancelamento);
