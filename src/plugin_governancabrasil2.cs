@@ -292,6 +292,8 @@ namespace plugins
             string respostaWS = ws.RecepcionarLoteRps(Xml);
             Log.WriteLine("RESPOSTA\r\n" + respostaWS);
 
+            // The request document is reused to parse the answer.
+            doc.LoadXml(respostaWS);
             XmlNodeList nfses = doc.GetElementsByTagName("ListaNfse", "*");
             if (nfses != null && nfses.Count > 0 && nfses[0].HasChildNodes)
             {
@@ -300,16 +302,16 @@ namespace plugins
             else
             {
                 XmlNodeList mensagens = doc.GetElementsByTagName("ListaMensagemRetorno", "*");
-                if (nfses != null && nfses.Count > 0 && nfses[0].HasChildNodes)
+                if (mensagens != null && mensagens.Count > 0 && mensagens[0].HasChildNodes)
                 {
-                    resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao>" + nfses[0].OuterXml + "</ConsultarLoteRpsResposta>";
+                    resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao>" + mensagens[0].OuterXml + "</ConsultarLoteRpsResposta>";
                 }
                 else
                 {
                     XmlNodeList lista = doc.GetElementsByTagName("ListaMensagemRetornoLote", "*");
-                    if (nfses != null && nfses.Count > 0 && nfses[0].HasChildNodes)
+                    if (lista != null && lista.Count > 0 && lista[0].HasChildNodes)
                     {
-                        resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao>" + nfses[0].OuterXml + "</ConsultarLoteRpsResposta>";
+                        resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao>" + lista[0].OuterXml + "</ConsultarLoteRpsResposta>";
                         return;
                     }
                 }
