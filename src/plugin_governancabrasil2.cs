@@ -189,9 +189,7 @@ namespace plugins
             // The service returns the inner answer entity-escaped inside the SOAP body. Unescaping
             // &lt; and &gt; lets it be parsed as real XML.
             Xmlresposta = Xmlresposta.Replace("&lt;", "<").Replace("&gt;", ">");
-            // Removing every ";" also removes semicolons that appear in message texts, not just
-            // the ones left over from character references.
-            Xmlresposta = Xmlresposta.Replace("&#xD;", "").Replace(";", "");
+            Xmlresposta = Xmlresposta.Replace("&#xD;", "");
             Xmlresposta = Xmlresposta.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
             Log.WriteLine("RESPOSTA_Transmite2 \r\n" + Xmlresposta);
 
@@ -704,7 +702,7 @@ namespace plugins
 
             Log.WriteLine("RESPOSTA\r\n" + xmlRetorno);
             xmlRetorno = xmlRetorno.Replace("&lt;", "<").Replace("&gt;", ">");
-            xmlRetorno = xmlRetorno.Replace("&#xD;", "").Replace(";", "");
+            xmlRetorno = xmlRetorno.Replace("&#xD;", "");
             xmlRetorno = xmlRetorno.Replace("<?xml version=\"1.0\" encoding=\"utf-8\"?>", "");
             Log.WriteLine("RESPOSTA alterada \r\n" + xmlRetorno);
             try

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using servico_nfse;
@@ -21,11 +23,39 @@ namespace tests
 
         public Servico()
         {
+            Url = UrlLivre();
+            Nfse.Inicia(Url);
+        }
+
+        private static string UrlLivre()
+        {
             TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
             livre.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/";
+            string url = "http://127.0.0.1:" + ((IPEndPoint)livre.LocalEndpoint).Port + "/";
             livre.Stop();
-            Nfse.Inicia(Url);
+            return url;
+        }
+
+        // A web service that answers one call with the given ABRASF document, escaped inside the
+        // SOAP body as the service sends it. Returns its URL.
+        public static string RespondeUmaVez(string documento)
+        {
+            string url = UrlLivre();
+            HttpListener ouvinte = new HttpListener();
+            ouvinte.Prefixes.Add(url);
+            ouvinte.Start();
+            new Thread(() =>
+            {
+                HttpListenerContext contexto = ouvinte.GetContext();
+                XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
+                byte[] bytes = Encoding.UTF8.GetBytes(new XElement(soap + "Envelope", new XElement(soap + "Body", new XElement(XName.Get("Result", "http://tempuri.org/"), documento))).ToString());
+                contexto.Response.ContentType = "text/xml; charset=utf-8";
+                contexto.Response.ContentLength64 = bytes.Length;
+                contexto.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                contexto.Response.Close();
+                ouvinte.Close();
+            }) { IsBackground = true }.Start();
+            return url;
         }
 
         public void Dispose()

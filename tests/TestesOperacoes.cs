@@ -12,10 +12,18 @@ namespace tests
         private static readonly XNamespace abrasf = "http://www.abrasf.org.br/nfse.xsd";
         private readonly IPluginSolucao plugin = new plugins.plugin_governancabrasil2();
 
+        private const string NS = " xmlns=\"http://www.abrasf.org.br/nfse.xsd\"";
+        private const string MENSAGEM = "<MensagemRetorno><Codigo>E12</Codigo><Mensagem>Tomador Silva &amp; Filhos; CNPJ inválido</Mensagem><Correcao>Confira</Correcao></MensagemRetorno>";
+
         private string EnviaLote(Servico servico, nfsetipos.BeltaroEnviarLoteRpsEnvio envio)
         {
+            return EnviaLote(servico.Url, envio);
+        }
+
+        private string EnviaLote(string url, nfsetipos.BeltaroEnviarLoteRpsEnvio envio)
+        {
             string resposta = "";
-            plugin.BeltaroEnviarLoteRps(envio, servico.Url, Servico.Certificado(), ref resposta);
+            plugin.BeltaroEnviarLoteRps(envio, url, Servico.Certificado(), ref resposta);
             return resposta;
         }
 
@@ -29,11 +37,16 @@ namespace tests
             return XElement.Parse(resposta);
         }
 
-        private XElement Cancela(Servico servico)
+        private XElement Cancela(string url, nfsetipos.BeltaroCancelarNfseEnvio envio)
         {
             string resposta = "";
-            plugin.BeltaroCancelarNfse(Servico.Le<nfsetipos.BeltaroCancelarNfseEnvio>("CancelarNfse.xml"), servico.Url, Servico.Certificado(), ref resposta);
+            plugin.BeltaroCancelarNfse(envio, url, Servico.Certificado(), ref resposta);
             return XElement.Parse(resposta);
+        }
+
+        private XElement Cancela(Servico servico)
+        {
+            return Cancela(servico.Url, Servico.Le<nfsetipos.BeltaroCancelarNfseEnvio>("CancelarNfse.xml"));
         }
 
         [Fact]
@@ -183,6 +196,9 @@ namespace tests
                 Assert.Equal(3, r.Situacao);
                 Assert.Equal("E10", ((nfsetipos.ListaMensagemRetorno)r.Item).MensagemRetorno[1].Codigo);
 
+                string url = Servico.RespondeUmaVez("<EnviarLoteRpsResposta" + NS + "><ListaMensagemRetorno>" + MENSAGEM + "</ListaMensagemRetorno></EnviarLoteRpsResposta>");
+                Assert.Equal("Tomador Silva & Filhos; CNPJ inválido", (string)XElement.Parse(EnviaLote(url, Servico.Le<nfsetipos.BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml"))).Descendants(abrasf + "Mensagem").Single());
+
                 XElement desconhecido = ConsultaLote(servico, Servico.PRESTADOR_A, "99");
                 Assert.Equal("3", (string)desconhecido.Element(abrasf + "Situacao"));
                 Assert.Equal("E86", (string)desconhecido.Descendants(abrasf + "Codigo").Single());
@@ -210,6 +226,9 @@ namespace tests
                 XElement resposta = Cancela(servico);
                 Assert.Null(resposta.Element(abrasf + "RetCancelamento"));
                 Assert.Equal("E78", (string)resposta.Descendants(abrasf + "Codigo").Single());
+
+                string url = Servico.RespondeUmaVez("<CancelarNfseResposta" + NS + "><ListaMensagemRetorno>" + MENSAGEM + "</ListaMensagemRetorno></CancelarNfseResposta>");
+                Assert.Equal("Tomador Silva & Filhos; CNPJ inválido", (string)Cancela(url, Servico.Le<nfsetipos.BeltaroCancelarNfseEnvio>("CancelarNfse.xml")).Descendants(abrasf + "Mensagem").Single());
             }
         }
     }
