@@ -715,6 +715,7 @@ namespace plugins
 
                 XmlNodeList numeros = doc.GetElementsByTagName("Numero", "*");
                 XmlNodeList cnpjs = doc.GetElementsByTagName("Cnpj", "*");
+                XmlNodeList cpfs = doc.GetElementsByTagName("Cpf", "*");
                 XmlNodeList incricoes = doc.GetElementsByTagName("InscricaoMunicipal", "*");
                 // These three calls pass no namespace. They match by qualified name only, so a
                 // prefixed element in the answer would not be found, and the [0] reads below would
@@ -727,10 +728,10 @@ namespace plugins
                 // first value is used. The other fields are all read by index 0 and must exist.
                 if (numeros != null && numeros.Count > 0)
                 {
-                    // The confirmation is emitted with versao "2.00" and always as Cnpj,
-                    // regardless of what the answer held.
+                    // The confirmation is emitted with versao "2.00", with the Cnpj or Cpf that the
+                    // answer held.
                     resposta = "<?xml version=\"1.0\" ?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><RetCancelamento><NfseCancelamento versao=\"2.00\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numeros[0].InnerText +
-                    "</Numero><CpfCnpj><Cnpj>" + cnpjs[0].InnerText + "</Cnpj></CpfCnpj>" +
+                    "</Numero><CpfCnpj>" + (cnpjs.Count > 0 ? "<Cnpj>" + cnpjs[0].InnerText + "</Cnpj>" : "<Cpf>" + cpfs[0].InnerText + "</Cpf>") + "</CpfCnpj>" +
                     "<InscricaoMunicipal>" + incricoes[0].InnerText + "</InscricaoMunicipal>" +
                     "<CodigoMunicipio>" + cidades[0].InnerText + "</CodigoMunicipio></IdentificacaoNfse>" +
                     "<CodigoCancelamento>" + codSols[0].InnerText + "</CodigoCancelamento></InfPedidoCancelamento></Pedido>" +

@@ -139,6 +139,13 @@ namespace tests
                 Assert.Equal("1", (string)confirmacao.Descendants(abrasf + "CodigoCancelamento").Single());
                 Assert.NotNull(confirmacao.Element(abrasf + "DataHora"));
                 Assert.Single(servico.Payload(1).Descendants(), e => e.Name.LocalName == "Signature");
+
+                EnviaLote(servico, Servico.Lote("12345678909"));
+                nfsetipos.BeltaroCancelarNfseEnvio cpf = Servico.Le<nfsetipos.BeltaroCancelarNfseEnvio>("CancelarNfse.xml");
+                cpf.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = "3";
+                cpf.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = "12345678909";
+                cpf.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cpf;
+                Assert.Equal("12345678909", (string)Cancela(servico.Url, cpf).Descendants(abrasf + "Confirmacao").Single().Descendants(abrasf + "Cpf").Single());
             }
         }
 
