@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Serialization;
 using System.Web.Services.Protocols;
@@ -105,15 +106,17 @@ namespace plugins
             {
                 Xml = Xml.Replace("<LoteRps Id=\"lote:", "<LoteRps Id=\"");
                 Xml = Xml.Replace("versao=\"2.00\"", "versao=\"2.02\"");
-                // The Id is built from the first RPS number only. Every
-                // InfDeclaracaoPrestacaoServico opening tag in the text receives that same Id.
-                // Example: Numero "123" gives Id="rps123".
-                string numeroRps = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
-                Xml = Xml.Replace("<InfDeclaracaoPrestacaoServico>", "<InfDeclaracaoPrestacaoServico Id=\"rps" + numeroRps + "\">");
-                // Both forms the Rps Id may take, plain or with the "rps:" prefix, are removed.
-                // This leaves the Id only on InfDeclaracaoPrestacaoServico.
-                Xml = Xml.Replace("<Rps Id=\"" + numeroRps + "\">", "<Rps>");
-                Xml = Xml.Replace("<Rps Id=\"rps:" + numeroRps + "\">", "<Rps>");
+                // Each InfDeclaracaoPrestacaoServico opening tag, in order, receives the Id built
+                // from its own RPS number. Example: Numero "123" gives Id="rps123".
+                foreach (nfse_governancabrasil2.tcDeclaracaoPrestacaoServico rps in EnviarLoteRpsEnvio.LoteRps.ListaRps)
+                {
+                    string numeroRps = rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
+                    Xml = new Regex("<InfDeclaracaoPrestacaoServico>").Replace(Xml, "<InfDeclaracaoPrestacaoServico Id=\"rps" + numeroRps + "\">", 1);
+                    // Both forms the Rps Id may take, plain or with the "rps:" prefix, are removed.
+                    // This leaves the Id only on InfDeclaracaoPrestacaoServico.
+                    Xml = Xml.Replace("<Rps Id=\"" + numeroRps + "\">", "<Rps>");
+                    Xml = Xml.Replace("<Rps Id=\"rps:" + numeroRps + "\">", "<Rps>");
+                }
                 // The declaration is removed because the document is later placed inside a CDATA
                 // block in the middle of the SOAP envelope.
                 Xml = Xml.Replace("<?xml version=\"1.0\"?>", "");

@@ -162,6 +162,8 @@ namespace tests
                 Assert.Equal("1", (string)semVersao.Attribute("Id"));
                 Assert.Equal("2.02", (string)semVersao.Attribute("versao"));
                 Assert.Equal("2.02", (string)servico.Cabecalho(0).Attribute("versao"));
+                Assert.Equal(new[] { "rps1", "rps2" }, semVersao.Descendants("InfDeclaracaoPrestacaoServico").Select(d => (string)d.Attribute("Id")));
+                Assert.All(semVersao.Descendants("Rps"), r => Assert.Null(r.Attribute("Id")));
 
                 XElement comVersao = servico.Payload(1).Element("LoteRps");
                 Assert.Equal("lote:1", (string)comVersao.Attribute("Id"));
