@@ -935,9 +935,9 @@ namespace plugins
 
                     // This strips the trailing "; ". Example: "A; B; " trims to "A; B;" (length
                     // 5), and Substring(0, 6 - 2) gives "A; B". It works because Trim removes
-                    // exactly the final space. If nothing matched, Discriminacao is still null
-                    // here.
-                    dest_Servico.Discriminacao = dest_Servico.Discriminacao.Trim().Substring(0, dest_Servico.Discriminacao.Length - 2);
+                    // exactly the final space. If nothing matched, Discriminacao stays null.
+                    if (dest_Servico.Discriminacao != null)
+                        dest_Servico.Discriminacao = dest_Servico.Discriminacao.Trim().Substring(0, dest_Servico.Discriminacao.Length - 2);
                 }
                 else
                 {

@@ -39,6 +39,9 @@ namespace tests
             } }).ToArray();
             Assert.Equal("Suporte remoto; Instalação", Converte(envio, 0).Servico.Discriminacao);
             Assert.Equal("Manutenção mensal", Converte(envio, 1).Servico.Discriminacao);
+
+            envio.ComplementoServicos = envio.ComplementoServicos.Take(1).ToArray();
+            Assert.Null(Converte(envio, 1).Servico.Discriminacao);
         }
 
         [Fact]
