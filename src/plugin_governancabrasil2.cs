@@ -1021,8 +1021,11 @@ namespace plugins
                 // codigo pais intermediário
                 if (orig_Servico.ExigibilidadeISS == 4)
                 {
-                    if (orig.ComplementoServicos[i].Servico.CodigoPais != null)
-                        dest_Servico.CodigoPais = orig.ComplementoServicos[i].Servico.CodigoPais;
+                    for (int c = 0; c < orig.ComplementoServicos.Length; c++)
+                    {
+                        if (orig.ComplementoServicos[c].IdentificacaoRps.Numero == orig_InfRps.IdentificacaoRps.Numero && orig.ComplementoServicos[c].IdentificacaoRps.Serie == orig_InfRps.IdentificacaoRps.Serie && orig.ComplementoServicos[c].IdentificacaoRps.Tipo == orig_InfRps.IdentificacaoRps.Tipo && orig.ComplementoServicos[c].Servico.CodigoPais != null)
+                            dest_Servico.CodigoPais = orig.ComplementoServicos[c].Servico.CodigoPais;
+                    }
                 }
 
                 // The intermediary is never sent.
