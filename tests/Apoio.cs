@@ -18,6 +18,7 @@ namespace tests
     {
         public const string PRESTADOR_A = "11222333000181";
         public const string PRESTADOR_B = "99888777000166";
+        public const string NS = " xmlns=\"http://www.abrasf.org.br/nfse.xsd\"";
         public readonly ServicoNfse Nfse = new ServicoNfse();
         public readonly string Url;
 

@@ -5,7 +5,6 @@ namespace tests
     // Job 8: the public converters of the service's answers to the host's types.
     public class TestesConversores
     {
-        private const string NS = " xmlns=\"http://www.abrasf.org.br/nfse.xsd\"";
         private const string COMPNFSE = "<CompNfse><Nfse versao=\"2.02\"><InfNfse Id=\"nfse7\"><Numero>7</Numero><CodigoVerificacao>AB12</CodigoVerificacao>"
             + "<DataEmissao>2026-12-14T10:00:00</DataEmissao><ValoresNfse><BaseCalculo>900</BaseCalculo><Aliquota>2</Aliquota><ValorIss>18</ValorIss><ValorLiquidoNfse>850</ValorLiquidoNfse></ValoresNfse>"
             + "<PrestadorServico><Endereco><Endereco>Rua A</Endereco><CodigoMunicipio>3550308</CodigoMunicipio><Uf>SP</Uf><Cep>01000000</Cep></Endereco></PrestadorServico>"
@@ -27,7 +26,7 @@ namespace tests
         public void ConsultarLoteRpsRespostaLevaTodosOsValores()
         {
             nfsetipos.ConsultarLoteRpsResposta r = plugin.ConverteConsultarLoteRpsResposta(
-                Servico.DeTexto<nfse_governancabrasil2.ConsultarLoteRpsResposta>("<ConsultarLoteRpsResposta" + NS + "><Situacao>4</Situacao><ListaNfse>" + COMPNFSE + "</ListaNfse></ConsultarLoteRpsResposta>"));
+                Servico.DeTexto<nfse_governancabrasil2.ConsultarLoteRpsResposta>("<ConsultarLoteRpsResposta" + Servico.NS + "><Situacao>4</Situacao><ListaNfse>" + COMPNFSE + "</ListaNfse></ConsultarLoteRpsResposta>"));
             Assert.Equal(4, r.Situacao);
             nfsetipos.tcInfNfse nfse = ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)r.Item).CompNfse[0].Nfse.InfNfse;
             Assert.Equal("7", nfse.Numero);
@@ -48,16 +47,16 @@ namespace tests
         public void ListaDeMensagensEListaDeNfse()
         {
             nfsetipos.ConsultarNfseRpsResposta mensagens = plugin.ConverteConsultarNfseRpsResposta(
-                Servico.DeTexto<nfse_governancabrasil2.ConsultarNfseRpsResposta>("<ConsultarNfseRpsResposta" + NS + ">" + MENSAGENS + "</ConsultarNfseRpsResposta>"));
+                Servico.DeTexto<nfse_governancabrasil2.ConsultarNfseRpsResposta>("<ConsultarNfseRpsResposta" + Servico.NS + ">" + MENSAGENS + "</ConsultarNfseRpsResposta>"));
             nfsetipos.tcMensagemRetorno mensagem = ((nfsetipos.ListaMensagemRetorno)mensagens.Item).MensagemRetorno[0];
             Assert.Equal(new[] { "E92", "RPS não encontrado", "Confira" }, new[] { mensagem.Codigo, mensagem.Mensagem, mensagem.Correcao });
 
             nfsetipos.ConsultarNfseRpsResposta rps = plugin.ConverteConsultarNfseRpsResposta(
-                Servico.DeTexto<nfse_governancabrasil2.ConsultarNfseRpsResposta>("<ConsultarNfseRpsResposta" + NS + ">" + COMPNFSE + "</ConsultarNfseRpsResposta>"));
+                Servico.DeTexto<nfse_governancabrasil2.ConsultarNfseRpsResposta>("<ConsultarNfseRpsResposta" + Servico.NS + ">" + COMPNFSE + "</ConsultarNfseRpsResposta>"));
             Assert.Equal("AB12", ((nfsetipos.tcCompNfse)rps.Item).Nfse.InfNfse.CodigoVerificacao);
 
             nfsetipos.ConsultarNfseFaixaResposta faixa = plugin.ConverteConsultarNfseResposta(
-                Servico.DeTexto<nfse_governancabrasil2.ConsultarNfseFaixaResposta>("<ConsultarNfseFaixaResposta" + NS + "><ListaNfse>" + COMPNFSE + COMPNFSE + "</ListaNfse></ConsultarNfseFaixaResposta>"));
+                Servico.DeTexto<nfse_governancabrasil2.ConsultarNfseFaixaResposta>("<ConsultarNfseFaixaResposta" + Servico.NS + "><ListaNfse>" + COMPNFSE + COMPNFSE + "</ListaNfse></ConsultarNfseFaixaResposta>"));
             nfsetipos.tcCompNfse[] lista = ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)faixa.Item).CompNfse;
             Assert.Single(lista);
             Assert.Equal("5", lista[0].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero);
@@ -67,18 +66,18 @@ namespace tests
         public void CancelamentoComESemNfseCancelamento()
         {
             nfsetipos.CancelarNfseResposta confirmado = plugin.ConverteCancelarNfseResposta(Servico.DeTexto<nfse_governancabrasil2.CancelarNfseResposta>(
-                "<CancelarNfseResposta" + NS + "><RetCancelamento><NfseCancelamento><Confirmacao>" + PEDIDO + "<DataHora>2026-12-14T11:00:00</DataHora></Confirmacao></NfseCancelamento></RetCancelamento></CancelarNfseResposta>"));
+                "<CancelarNfseResposta" + Servico.NS + "><RetCancelamento><NfseCancelamento><Confirmacao>" + PEDIDO + "<DataHora>2026-12-14T11:00:00</DataHora></Confirmacao></NfseCancelamento></RetCancelamento></CancelarNfseResposta>"));
             nfsetipos.tcConfirmacaoCancelamento confirmacao = ((nfsetipos.RetCancelamento)confirmado.Item).NfseCancelamento[0].Confirmacao;
             Assert.Equal("7", confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
             Assert.Equal(2, confirmacao.Pedido.InfPedidoCancelamento.CodigoCancelamento);
             Assert.Equal(11, confirmacao.DataHora.Hour);
 
             nfsetipos.CancelarNfseResposta vazio = plugin.ConverteCancelarNfseResposta(
-                Servico.DeTexto<nfse_governancabrasil2.CancelarNfseResposta>("<CancelarNfseResposta" + NS + "><RetCancelamento /></CancelarNfseResposta>"));
+                Servico.DeTexto<nfse_governancabrasil2.CancelarNfseResposta>("<CancelarNfseResposta" + Servico.NS + "><RetCancelamento /></CancelarNfseResposta>"));
             Assert.Null(vazio.Item);
 
             nfsetipos.CancelarNfseResposta recusado = plugin.ConverteCancelarNfseResposta(
-                Servico.DeTexto<nfse_governancabrasil2.CancelarNfseResposta>("<CancelarNfseResposta" + NS + ">" + MENSAGENS + "</CancelarNfseResposta>"));
+                Servico.DeTexto<nfse_governancabrasil2.CancelarNfseResposta>("<CancelarNfseResposta" + Servico.NS + ">" + MENSAGENS + "</CancelarNfseResposta>"));
             Assert.Equal("E92", ((nfsetipos.ListaMensagemRetorno)recusado.Item).MensagemRetorno[0].Codigo);
         }
     }

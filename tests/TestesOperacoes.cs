@@ -12,7 +12,6 @@ namespace tests
         private static readonly XNamespace abrasf = "http://www.abrasf.org.br/nfse.xsd";
         private readonly IPluginSolucao plugin = new plugins.plugin_governancabrasil2();
 
-        private const string NS = " xmlns=\"http://www.abrasf.org.br/nfse.xsd\"";
         private const string MENSAGEM = "<MensagemRetorno><Codigo>E12</Codigo><Mensagem>Tomador Silva &amp; Filhos; CNPJ inválido</Mensagem><Correcao>Confira</Correcao></MensagemRetorno>";
 
         private string EnviaLote(Servico servico, nfsetipos.BeltaroEnviarLoteRpsEnvio envio)
@@ -205,7 +204,7 @@ namespace tests
                 Assert.Equal(3, r.Situacao);
                 Assert.Equal("E10", ((nfsetipos.ListaMensagemRetorno)r.Item).MensagemRetorno[1].Codigo);
 
-                string url = Servico.RespondeUmaVez("<EnviarLoteRpsResposta" + NS + "><ListaMensagemRetorno>" + MENSAGEM + "</ListaMensagemRetorno></EnviarLoteRpsResposta>");
+                string url = Servico.RespondeUmaVez("<EnviarLoteRpsResposta" + Servico.NS + "><ListaMensagemRetorno>" + MENSAGEM + "</ListaMensagemRetorno></EnviarLoteRpsResposta>");
                 Assert.Equal("Tomador Silva & Filhos; CNPJ inválido", (string)XElement.Parse(EnviaLote(url, Servico.Le<nfsetipos.BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml"))).Descendants(abrasf + "Mensagem").Single());
 
                 XElement desconhecido = ConsultaLote(servico, Servico.PRESTADOR_A, "99");
@@ -236,7 +235,7 @@ namespace tests
                 Assert.Null(resposta.Element(abrasf + "RetCancelamento"));
                 Assert.Equal("E78", (string)resposta.Descendants(abrasf + "Codigo").Single());
 
-                string url = Servico.RespondeUmaVez("<CancelarNfseResposta" + NS + "><ListaMensagemRetorno>" + MENSAGEM + "</ListaMensagemRetorno></CancelarNfseResposta>");
+                string url = Servico.RespondeUmaVez("<CancelarNfseResposta" + Servico.NS + "><ListaMensagemRetorno>" + MENSAGEM + "</ListaMensagemRetorno></CancelarNfseResposta>");
                 Assert.Equal("Tomador Silva & Filhos; CNPJ inválido", (string)Cancela(url, Servico.Le<nfsetipos.BeltaroCancelarNfseEnvio>("CancelarNfse.xml")).Descendants(abrasf + "Mensagem").Single());
             }
         }
