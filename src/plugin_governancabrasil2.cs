@@ -1425,55 +1425,55 @@ namespace plugins
                 {
                     dest.Servico = new nfsetipos.tcDadosServico();
 
-                    nfse_governancabrasil2.tcDadosServico dest_Servico = orig.Servico;
-                    nfsetipos.tcDadosServico orig_Servico = dest.Servico;
+                    nfse_governancabrasil2.tcDadosServico orig_Servico = orig.Servico;
+                    nfsetipos.tcDadosServico dest_Servico = dest.Servico;
 
-                    if (dest_Servico.Valores != null)
+                    if (orig_Servico.Valores != null)
                     {
                         dest.Servico.Valores = new nfsetipos.tcValoresDeclaracaoServico();
 
-                        nfse_governancabrasil2.tcValoresDeclaracaoServico dest_Valores = dest_Servico.Valores;
-                        nfsetipos.tcValoresDeclaracaoServico orig_Valores = orig_Servico.Valores;
+                        nfse_governancabrasil2.tcValoresDeclaracaoServico orig_Valores = orig_Servico.Valores;
+                        nfsetipos.tcValoresDeclaracaoServico dest_Valores = dest_Servico.Valores;
 
-                        orig_Valores.ValorServicos = dest_Valores.ValorServicos;
-                        orig_Valores.ValorDeducoesSpecified = dest_Valores.ValorDeducoesSpecified;
-                        orig_Valores.ValorDeducoes = dest_Valores.ValorDeducoes;
-                        orig_Valores.ValorPisSpecified = dest_Valores.ValorPisSpecified;
-                        orig_Valores.ValorPis = dest_Valores.ValorPis;
-                        orig_Valores.ValorCofinsSpecified = dest_Valores.ValorCofinsSpecified;
-                        orig_Valores.ValorCofins = dest_Valores.ValorCofins;
-                        orig_Valores.ValorInssSpecified = dest_Valores.ValorInssSpecified;
-                        orig_Valores.ValorInss = dest_Valores.ValorInss;
-                        orig_Valores.ValorIrSpecified = dest_Valores.ValorIrSpecified;
-                        orig_Valores.ValorIr = dest_Valores.ValorIr;
-                        orig_Valores.ValorCsllSpecified = dest_Valores.ValorCsllSpecified;
-                        orig_Valores.ValorCsll = dest_Valores.ValorCsll;
-                        orig_Valores.OutrasRetencoesSpecified = dest_Valores.OutrasRetencoesSpecified;
-                        orig_Valores.OutrasRetencoes = dest_Valores.OutrasRetencoes;
-                        orig_Valores.ValorIssSpecified = dest_Valores.ValorIssSpecified;
-                        orig_Valores.ValorIss = dest_Valores.ValorIss;
-                        orig_Valores.AliquotaSpecified = dest_Valores.AliquotaSpecified;
-                        orig_Valores.Aliquota = dest_Valores.Aliquota;
-                        orig_Valores.DescontoIncondicionadoSpecified = dest_Valores.DescontoIncondicionadoSpecified;
-                        orig_Valores.DescontoIncondicionado = dest_Valores.DescontoIncondicionado;
-                        orig_Valores.DescontoCondicionadoSpecified = dest_Valores.DescontoCondicionadoSpecified;
-                        orig_Valores.DescontoCondicionado = dest_Valores.DescontoCondicionado;
+                        dest_Valores.ValorServicos = orig_Valores.ValorServicos;
+                        dest_Valores.ValorDeducoesSpecified = orig_Valores.ValorDeducoesSpecified;
+                        dest_Valores.ValorDeducoes = orig_Valores.ValorDeducoes;
+                        dest_Valores.ValorPisSpecified = orig_Valores.ValorPisSpecified;
+                        dest_Valores.ValorPis = orig_Valores.ValorPis;
+                        dest_Valores.ValorCofinsSpecified = orig_Valores.ValorCofinsSpecified;
+                        dest_Valores.ValorCofins = orig_Valores.ValorCofins;
+                        dest_Valores.ValorInssSpecified = orig_Valores.ValorInssSpecified;
+                        dest_Valores.ValorInss = orig_Valores.ValorInss;
+                        dest_Valores.ValorIrSpecified = orig_Valores.ValorIrSpecified;
+                        dest_Valores.ValorIr = orig_Valores.ValorIr;
+                        dest_Valores.ValorCsllSpecified = orig_Valores.ValorCsllSpecified;
+                        dest_Valores.ValorCsll = orig_Valores.ValorCsll;
+                        dest_Valores.OutrasRetencoesSpecified = orig_Valores.OutrasRetencoesSpecified;
+                        dest_Valores.OutrasRetencoes = orig_Valores.OutrasRetencoes;
+                        dest_Valores.ValorIssSpecified = orig_Valores.ValorIssSpecified;
+                        dest_Valores.ValorIss = orig_Valores.ValorIss;
+                        dest_Valores.AliquotaSpecified = orig_Valores.AliquotaSpecified;
+                        dest_Valores.Aliquota = orig_Valores.Aliquota;
+                        dest_Valores.DescontoIncondicionadoSpecified = orig_Valores.DescontoIncondicionadoSpecified;
+                        dest_Valores.DescontoIncondicionado = orig_Valores.DescontoIncondicionado;
+                        dest_Valores.DescontoCondicionadoSpecified = orig_Valores.DescontoCondicionadoSpecified;
+                        dest_Valores.DescontoCondicionado = orig_Valores.DescontoCondicionado;
                     }
 
-                    orig_Servico.IssRetido = dest_Servico.IssRetido;
-                    orig_Servico.ResponsavelRetencaoSpecified = dest_Servico.ResponsavelRetencaoSpecified;
-                    orig_Servico.ResponsavelRetencao = dest_Servico.ResponsavelRetencao;
-                    orig_Servico.ItemListaServico = dest_Servico.ItemListaServico;
-                    orig_Servico.CodigoCnaeSpecified = dest_Servico.CodigoCnaeSpecified;
-                    orig_Servico.CodigoCnae = dest_Servico.CodigoCnae;
-                    orig_Servico.CodigoTributacaoMunicipio = dest_Servico.CodigoTributacaoMunicipio;
-                    orig_Servico.Discriminacao = dest_Servico.Discriminacao;
-                    orig_Servico.CodigoMunicipio = dest_Servico.CodigoMunicipio;
-                    orig_Servico.CodigoPais = dest_Servico.CodigoPais;
-                    orig_Servico.ExigibilidadeISS = dest_Servico.ExigibilidadeISS;
-                    orig_Servico.MunicipioIncidenciaSpecified = dest_Servico.MunicipioIncidenciaSpecified;
-                    orig_Servico.MunicipioIncidencia = dest_Servico.MunicipioIncidencia;
-                    orig_Servico.NumeroProcesso = dest_Servico.NumeroProcesso;
+                    dest_Servico.IssRetido = orig_Servico.IssRetido;
+                    dest_Servico.ResponsavelRetencaoSpecified = orig_Servico.ResponsavelRetencaoSpecified;
+                    dest_Servico.ResponsavelRetencao = orig_Servico.ResponsavelRetencao;
+                    dest_Servico.ItemListaServico = orig_Servico.ItemListaServico;
+                    dest_Servico.CodigoCnaeSpecified = orig_Servico.CodigoCnaeSpecified;
+                    dest_Servico.CodigoCnae = orig_Servico.CodigoCnae;
+                    dest_Servico.CodigoTributacaoMunicipio = orig_Servico.CodigoTributacaoMunicipio;
+                    dest_Servico.Discriminacao = orig_Servico.Discriminacao;
+                    dest_Servico.CodigoMunicipio = orig_Servico.CodigoMunicipio;
+                    dest_Servico.CodigoPais = orig_Servico.CodigoPais;
+                    dest_Servico.ExigibilidadeISS = orig_Servico.ExigibilidadeISS;
+                    dest_Servico.MunicipioIncidenciaSpecified = orig_Servico.MunicipioIncidenciaSpecified;
+                    dest_Servico.MunicipioIncidencia = orig_Servico.MunicipioIncidencia;
+                    dest_Servico.NumeroProcesso = orig_Servico.NumeroProcesso;
                 }
 
                 if (orig.Prestador != null)
