@@ -328,11 +328,11 @@ namespace plugins
 
             // The raw service answer is deserialized into the service type and then converted and
             // reserialized into the host's standard type.
-            nfse_governancabrasil2.ConsultarLoteRpsResposta r = (nfse_governancabrasil2.ConsultarLoteRpsResposta)xmlSerializer.Deserialize(stream);
-            nfsetipos.ConsultarLoteRpsResposta r2 = ConverteConsultarLoteRpsResposta(r);
+            nfse_governancabrasil2.ConsultarLoteRpsResposta respostaServico = (nfse_governancabrasil2.ConsultarLoteRpsResposta)xmlSerializer.Deserialize(stream);
+            nfsetipos.ConsultarLoteRpsResposta respostaIntegrador = ConverteConsultarLoteRpsResposta(respostaServico);
             stream = new MemoryStream(512000);
             xmlSerializer = new XmlSerializer(typeof(nfsetipos.ConsultarLoteRpsResposta));
-            xmlSerializer.Serialize(stream, r2);
+            xmlSerializer.Serialize(stream, respostaIntegrador);
             stream.Seek(0, SeekOrigin.Begin);
             byteArray = new byte[stream.Length];
             stream.Read(byteArray, 0, (int)stream.Length);
@@ -719,7 +719,7 @@ namespace plugins
                 XmlNodeList numeros = doc.GetElementsByTagName("Numero", "*");
                 XmlNodeList cnpjs = doc.GetElementsByTagName("Cnpj", "*");
                 XmlNodeList cpfs = doc.GetElementsByTagName("Cpf", "*");
-                XmlNodeList incricoes = doc.GetElementsByTagName("InscricaoMunicipal", "*");
+                XmlNodeList inscricoes = doc.GetElementsByTagName("InscricaoMunicipal", "*");
                 // These three calls pass no namespace. They match by qualified name only, so a
                 // prefixed element in the answer would not be found, and the [0] reads below would
                 // throw into the E99 branch.
@@ -735,7 +735,7 @@ namespace plugins
                     // answer held.
                     resposta = "<?xml version=\"1.0\" ?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><RetCancelamento><NfseCancelamento versao=\"2.00\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + numeros[0].InnerText +
                     "</Numero><CpfCnpj>" + (cnpjs.Count > 0 ? "<Cnpj>" + cnpjs[0].InnerText + "</Cnpj>" : "<Cpf>" + cpfs[0].InnerText + "</Cpf>") + "</CpfCnpj>" +
-                    "<InscricaoMunicipal>" + incricoes[0].InnerText + "</InscricaoMunicipal>" +
+                    "<InscricaoMunicipal>" + inscricoes[0].InnerText + "</InscricaoMunicipal>" +
                     "<CodigoMunicipio>" + cidades[0].InnerText + "</CodigoMunicipio></IdentificacaoNfse>" +
                     "<CodigoCancelamento>" + codSols[0].InnerText + "</CodigoCancelamento></InfPedidoCancelamento></Pedido>" +
                     "<DataHora>" + datas[0].InnerText + "</DataHora>" +
@@ -1160,16 +1160,16 @@ namespace plugins
             // Item.
             if (orig.Item.GetType() == typeof(nfse_governancabrasil2.tcCompNfse))
             {
-                nfsetipos.tcCompNfse dest_CompNfses = new nfsetipos.tcCompNfse();
+                nfsetipos.tcCompNfse dest_CompNfse = new nfsetipos.tcCompNfse();
 
-                dest_CompNfses.Nfse = new nfsetipos.tcNfse();
-                dest_CompNfses.Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                dest_CompNfse.Nfse = new nfsetipos.tcNfse();
+                dest_CompNfse.Nfse.InfNfse = new nfsetipos.tcInfNfse();
 
                 nfse_governancabrasil2.tcInfNfse orig_InfNfse = ((nfse_governancabrasil2.tcCompNfse)orig.Item).Nfse.InfNfse;
-                nfsetipos.tcInfNfse dest_InfNfse = dest_CompNfses.Nfse.InfNfse;
+                nfsetipos.tcInfNfse dest_InfNfse = dest_CompNfse.Nfse.InfNfse;
 
                 ConverteNfse(orig_InfNfse, dest_InfNfse);
-                dest.Item = dest_CompNfses;
+                dest.Item = dest_CompNfse;
             }
 
             return dest;
@@ -1253,11 +1253,11 @@ namespace plugins
 
             if (orig.Item.GetType() == typeof(nfse_governancabrasil2.tcRetCancelamento))
             {
-                nfse_governancabrasil2.tcRetCancelamento orig_obj = (nfse_governancabrasil2.tcRetCancelamento)orig.Item;
+                nfse_governancabrasil2.tcRetCancelamento orig_RetCancelamento = (nfse_governancabrasil2.tcRetCancelamento)orig.Item;
 
                 // With no NfseCancelamento, the result has a null Item, so neither a message list
                 // nor a confirmation is returned.
-                if (orig_obj.NfseCancelamento == null) return dest;
+                if (orig_RetCancelamento.NfseCancelamento == null) return dest;
 
                 nfsetipos.RetCancelamento RetCancelamento = new nfsetipos.RetCancelamento();
                 RetCancelamento.NfseCancelamento = new nfsetipos.tcCancelamentoNfse[1];
@@ -1265,8 +1265,8 @@ namespace plugins
                 RetCancelamento.NfseCancelamento[0].versao = "2.00";
                 nfsetipos.tcConfirmacaoCancelamento Confirmacao = new nfsetipos.tcConfirmacaoCancelamento();
 
-                nfse_governancabrasil2.tcCancelamentoNfse orig_obj2 = orig_obj.NfseCancelamento;
-                nfse_governancabrasil2.tcConfirmacaoCancelamento orig_Confirmacao = orig_obj2.Confirmacao;
+                nfse_governancabrasil2.tcCancelamentoNfse orig_NfseCancelamento = orig_RetCancelamento.NfseCancelamento;
+                nfse_governancabrasil2.tcConfirmacaoCancelamento orig_Confirmacao = orig_NfseCancelamento.Confirmacao;
 
                 if (orig_Confirmacao.Pedido != null && orig_Confirmacao.Pedido.InfPedidoCancelamento != null)
                 {
