@@ -138,7 +138,7 @@ namespace plugins
                 XmlNode Uf = doc.SelectSingleNode("//Tomador/Endereco/Uf");
                 XmlNode IdentificacaoTomador = doc.SelectSingleNode("//Tomador/IdentificacaoTomador");
 
-                if (Uf.InnerText != null && Uf.InnerText.Equals("EX", System.StringComparison.OrdinalIgnoreCase))
+                if (Uf.InnerText != null && Uf.InnerText.Equals("EX", StringComparison.OrdinalIgnoreCase))
                 {
                     Cep.ParentNode.RemoveChild(Cep);
                     Uf.ParentNode.RemoveChild(Uf);
@@ -185,8 +185,7 @@ namespace plugins
 
             Log.WriteLine("ENVELOPE SOAP\r\n" + XmlStringComCabec);
 
-            string Xmlresposta = "";
-            Xmlresposta = this.Transmite(url, certificado, "RecepcionarLoteRps", XmlStringComCabec, "http://tempuri.org/INFSEGeracao/RecepcionarLoteRps");
+            string Xmlresposta = this.Transmite(url, certificado, "RecepcionarLoteRps", XmlStringComCabec, "http://tempuri.org/INFSEGeracao/RecepcionarLoteRps");
 
             Log.WriteLine("RESPOSTA_Transmite \r\n" + Xmlresposta);
             // The service returns the inner answer entity-escaped inside the SOAP body. Unescaping
@@ -289,7 +288,7 @@ namespace plugins
             // The client certificate is attached only for https URLs. Over http the call goes out
             // without it.
             if (url.StartsWith("https"))
-                ws.ClientCertificates.Add((X509Certificate)certificado);
+                ws.ClientCertificates.Add(certificado);
             string respostaWS = ws.RecepcionarLoteRps(Xml);
             Log.WriteLine("RESPOSTA\r\n" + respostaWS);
 
@@ -320,7 +319,7 @@ namespace plugins
 
             // Grava a resposta
             stream = new MemoryStream(512000);
-            byteArray = System.Text.Encoding.UTF8.GetBytes(respostaWS);
+            byteArray = Encoding.UTF8.GetBytes(respostaWS);
             stream.Write(byteArray, 0, byteArray.Length);
             stream.Seek(0, SeekOrigin.Begin);
 
@@ -369,7 +368,7 @@ namespace plugins
             SoapCliente.Url = url;
             if (url.StartsWith("https"))
             {
-                SoapCliente.ClientCertificates.Add((X509Certificate)certificado);
+                SoapCliente.ClientCertificates.Add(certificado);
             }
 
             // Here the version header goes through the proxy's SOAP header object instead of a
@@ -390,8 +389,7 @@ namespace plugins
                 SoapCliente.cabecalho.versaoDados = "2.02";
             }
 
-            string Xmlresposta;
-            Xmlresposta = SoapCliente.ConsultarLoteRps(XmlStringSemCabec);
+            string Xmlresposta = SoapCliente.ConsultarLoteRps(XmlStringSemCabec);
             // A leading byte-order mark would make LoadXml fail, so it is stripped before any
             // other cleanup.
             Xmlresposta = FunGenericas.RetiraCaracterBOM(Xmlresposta);
@@ -1003,7 +1001,7 @@ namespace plugins
                         //ROTINA PARA INCLUIR CAMPO <CodigoPais> em caso de tomador estrangeiro
                         //Tipo = Caractere; Tamanho = 004; Caso o tomador seja uma pessoa jurídica domiciliada no exterior, deverá ser informado o código do país, conforme tabela do BACEN.
 
-                        if (orig_Tomador.Endereco.Uf.Equals("EX", System.StringComparison.OrdinalIgnoreCase) && tomadorEstrangeiro.Equals("sim", StringComparison.OrdinalIgnoreCase) && orig_Tomador.Endereco.CodigoPais != 0)
+                        if (orig_Tomador.Endereco.Uf.Equals("EX", StringComparison.OrdinalIgnoreCase) && tomadorEstrangeiro.Equals("sim", StringComparison.OrdinalIgnoreCase) && orig_Tomador.Endereco.CodigoPais != 0)
                             dest_Tomador.Endereco.CodigoPais = orig_Tomador.Endereco.CodigoPais.ToString().Length == 3 ? '0' + orig_Tomador.Endereco.CodigoPais.ToString() : orig_Tomador.Endereco.CodigoPais.ToString();
 
                         dest_Tomador.Endereco.Cep = orig_Tomador.Endereco.Cep;
@@ -1032,7 +1030,7 @@ namespace plugins
                 dest_InfDecl.Intermediario = null;
             }
 
-            return (dest);
+            return dest;
         }
 
         private nfsetipos.EnviarLoteRpsResposta ConverteEnviarLoteRpsResposta(nfse_governancabrasil2.EnviarLoteRpsResposta orig)
@@ -1541,7 +1539,7 @@ namespace plugins
         {
             HttpWebRequest conexao = (HttpWebRequest)WebRequest.Create(url);
             if (certificado != null)
-                conexao.ClientCertificates.Add((X509Certificate)certificado);
+                conexao.ClientCertificates.Add(certificado);
             conexao.Method = "POST";
             conexao.ContentType = "text/xml; charset=utf-8";
             // The SOAPAction header must match the contract action exactly, or the service rejects
