@@ -67,7 +67,7 @@ namespace plugins
         public void BeltaroEnviarLoteRps(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
 
-            Log.WriteLine("plugin_governancabrasil2 BeltaroEnviarLoteRps v10 25/04/2025");
+            Log.WriteLine(PLUGIN + " BeltaroEnviarLoteRps " + VERSAO);
 
             string tomadorEstrangeiro = FunGenericas.BuscaComplementosConfigurador(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, "TomadorEstrangeiro");
             nfse_governancabrasil2.EnviarLoteRpsEnvio EnviarLoteRpsEnvio = ConverteEnviarLoteRpsEnvio(envio);
@@ -250,7 +250,7 @@ namespace plugins
 
         public void BeltaroEnviarLoteRpsSincrono(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
-            Log.WriteLine("plugin_governancabrasil2 BeltaroEnviarLoteRpsSincrono v10 25/04/2025");
+            Log.WriteLine(PLUGIN + " BeltaroEnviarLoteRpsSincrono " + VERSAO);
             // Converte a estrutura para a de serviço web
             nfse_governancabrasil2.EnviarLoteRpsEnvio EnviarLoteRpsEnvio = ConverteEnviarLoteRpsEnvio(envio);
 
@@ -346,7 +346,7 @@ namespace plugins
         /// </summary>
         public void BeltaroConsultarLoteRps(nfsetipos.BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_governancabrasil2 BeltaroConsultarLoteRps v10 25/04/2025");
+            Log.WriteLine(PLUGIN + " BeltaroConsultarLoteRps " + VERSAO);
             //Converte a estrutura para a de serviço web
             nfse_governancabrasil2.ConsultarLoteRpsEnvio ConsultarLoteRpsEnvio = ConverteConsultarLoteRpsEnvio(envio);
 
@@ -490,7 +490,7 @@ namespace plugins
         public void BeltaroConsultarNfseRps(nfsetipos.BeltaroConsultarNfseRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
 
-            Log.WriteLine("plugin_governancabrasil2 BeltaroConsultarNfseRps v10 25/04/2025");
+            Log.WriteLine(PLUGIN + " BeltaroConsultarNfseRps " + VERSAO);
 
             //Converte a estrutura para a de serviço web
             nfse_governancabrasil2.ConsultarNfseRpsEnvio ConsultarNfseRpsEnvio = ConverteConsultarNfseRpsEnvio(envio);
@@ -570,7 +570,7 @@ namespace plugins
         public void BeltaroConsultarNfse(nfsetipos.BeltaroConsultarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
 
-            Log.WriteLine("plugin_governancabrasil2 BeltaroConsultarNfse v10 25/04/2025");
+            Log.WriteLine(PLUGIN + " BeltaroConsultarNfse " + VERSAO);
 
             //Converte a estrutura para a de serviço web
             nfse_governancabrasil2.ConsultarNfseFaixaEnvio ConsultarNfseFaixaEnvio = ConverteConsultarNfseEnvio(envio);
@@ -648,7 +648,7 @@ namespace plugins
         public void BeltaroCancelarNfse(nfsetipos.BeltaroCancelarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
 
-            Log.WriteLine("plugin_governancabrasil2 BeltaroCancelarNfse v10 25/04/2025");
+            Log.WriteLine(PLUGIN + " BeltaroCancelarNfse " + VERSAO);
 
             nfse_governancabrasil2.CancelarNfseEnvio CancelarNfseEnvio = ConverteCancelarNfseEnvio(envio);
 
